@@ -1,0 +1,6 @@
+namespace SolbeFen
+{
+  public partial class App
+  {
+  }
+}

@@ -1,0 +1,22 @@
+namespace SolbeFen.Properties {
+    
+    
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "17.8.0.0")]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
+
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+
+        /// <summary>
+        /// Gets the Default.
+        /// </summary>
+        /// <returns>
+        ///   A <see cref="SolbeFen.Properties.Settings"/>.
+        /// </returns>
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+    }
+}
