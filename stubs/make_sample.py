@@ -70,4 +70,3 @@ with open(os.path.join(www, "manifest.json"), "w") as f:
     json.dump(manifest, f, indent=1)
 with open(os.path.join(www, "servers.json"), "w") as f:
     json.dump([{"name": s.split("=", 1)[0], "address": s.split("=", 1)[1]} for s in args.server], f, indent=1)
-print(game)

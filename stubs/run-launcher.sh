@@ -2,7 +2,7 @@
 # Starts the mod launcher against the stand-ins in this folder: builds what is needed, makes the
 # sample game and release under a scratch folder, serves the release over HTTP on 127.0.0.1, starts
 # two game servers, puts the notepad.exe stand-in on PATH and stops them all when the window closes.
-# Usage: bash stubs/run-launcher.sh [SCRATCH_DIR]   (default /tmp/bbdirttown-sample)
+# Usage: bash stubs/run-launcher.sh [SCRATCH_DIR]   (default /tmp/bbdirttown-sample, made on the first run)
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 root=$(cd "$here/.." && pwd)
@@ -10,10 +10,14 @@ scratch=${1:-/tmp/bbdirttown-sample}
 http_port=${HTTP_PORT:-8765}
 exe="$root/src/Launcher/bin/Debug/net48/BBDirtTownLauncher.exe"
 
-mkdir -p "$scratch"
-[ -f "$exe" ] || dotnet build "$root/src/Launcher" -v q
-cc -O2 -o "$scratch/dirttown.exe" "$here/dirttown.c"
-game=$(python3 "$here/make_sample.py" "$scratch" --exe "$scratch/dirttown.exe" --server "BnB official=127.0.0.1:27801")
+dotnet build "$root/src/Launcher" -v q -nologo
+game="$scratch/library/steamapps/common/Dirt Town"
+# The sample is made once, so that what the launcher did to it is still there at the next start; delete the folder to start over.
+if [ ! -f "$scratch/www/dirttown/manifest.json" ]; then
+    mkdir -p "$scratch"
+    cc -O2 -o "$scratch/dirttown.exe" "$here/dirttown.c"
+    python3 "$here/make_sample.py" "$scratch" --exe "$scratch/dirttown.exe" --server "BnB official=127.0.0.1:27801"
+fi
 
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
