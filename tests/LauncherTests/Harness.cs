@@ -74,6 +74,12 @@ namespace SolbeFen.Tests
             });
             Url = "http://127.0.0.1:" + port + "/dt/manifest.json";
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.ini"), "url=" + Url + "\n");
+            // a dialog no test answers is closed after a few seconds, so that the test fails instead of hanging
+            var open = new HashSet<Form>();
+            var guard = new System.Windows.Forms.Timer { Interval = 3000 };
+            guard.Tick += (s, e) => { foreach (Form d in Application.OpenForms.Cast<Form>().Where(d => !(d is LauncherForm) && !open.Add(d)).ToList()) d.Close(); };
+            guard.Start();
+            Timers.Add(guard);
         }
 
         /// <summary>
@@ -197,6 +203,7 @@ namespace SolbeFen.Tests
             http.Close();
             foreach (var l in servers) l.Stop();
             GameStopped();
+            try { Directory.Delete(Dir, true); } catch { }
         }
 
         /// <summary>

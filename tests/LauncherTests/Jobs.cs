@@ -315,9 +315,9 @@ namespace SolbeFen.Tests
                 Assert.Equal(addr, ((ServerEntry)f.Get("Selected")).Address);
                 f.Do("RemoveSelected");
                 Assert.Empty(w.Settings.Servers);
-                Assert.Equal(1, ((ListView)f.Get("lvServers")).Items.Count);
+                Assert.Single(((ListView)f.Get("lvServers")).Items);
                 f.Do("RemoveSelected");   // the public list stays
-                Assert.Equal(1, ((ListView)f.Get("lvServers")).Items.Count);
+                Assert.Single(((ListView)f.Get("lvServers")).Items);
             }
         }
 
