@@ -24,7 +24,7 @@ namespace SolbeFen.Tests
     {
         public static readonly string Root = FindRoot();
         public static readonly string GameExe = BuildGame();
-        public readonly string Dir, Data, Lib, Game, Pack, Dll, Url;
+        public readonly string Dir, Data, AppData, Lib, Game, Pack, Dll, Url;
         public readonly byte[] Stock, Modded, Patch, DllBytes;
         public readonly Dictionary<string, object> Manifest;
         public readonly Dictionary<string, byte[]> Served = new Dictionary<string, byte[]>();
@@ -41,6 +41,7 @@ namespace SolbeFen.Tests
             Dir = Path.Combine(Path.GetTempPath(), "bbdt-" + Guid.NewGuid().ToString("N"));
             Data = Path.Combine(Dir, "xdg");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+            AppData = Path.Combine(Data, "BBDirtTown");   // the launcher's LocalApplicationData folder
             Lib = Path.Combine(Dir, "lib");
             Game = Path.Combine(Lib, "steamapps", "common", "Dirt Town");
             Pack = Path.Combine(Game, "data.pack");
@@ -169,8 +170,8 @@ namespace SolbeFen.Tests
             return f;
         }
 
-        public string Log { get { return File.ReadAllText(Path.Combine(Data, "BBDirtTown", "launcher.log")); } }
-        public Settings Settings { get { return Settings.Load(Path.Combine(Data, "BBDirtTown", "settings.json")); } }
+        public string Log { get { return File.ReadAllText(Path.Combine(AppData, "launcher.log")); } }
+        public Settings Settings { get { return Settings.Load(Path.Combine(AppData, "settings.json")); } }
         public string PackSha { get { return Sha(File.ReadAllBytes(Pack)); } }
 
         /// <summary>

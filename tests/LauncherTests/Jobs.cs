@@ -19,8 +19,8 @@ namespace SolbeFen.Tests
 
         internal static void SaveServers(World w, params string[][] own)
         {
-            Directory.CreateDirectory(Path.Combine(w.Data, "BBDirtTown"));
-            new Settings { Path = Path.Combine(w.Data, "BBDirtTown", "settings.json"), Servers = own.ToList() }.Save();
+            Directory.CreateDirectory(w.AppData);
+            new Settings { Path = Path.Combine(w.AppData, "settings.json"), Servers = own.ToList() }.Save();
         }
 
         [Fact]
@@ -73,7 +73,7 @@ namespace SolbeFen.Tests
                 try
                 {
                     var f = w.Form();
-                        Assert.Equal(w.Game, w.Settings.GameDir.Replace('\\', '/'));
+                    Assert.Equal(w.Game, w.Settings.GameDir.Replace('\\', '/'));
                     Assert.Equal("build 101  (the mod fits it)", f.Label("lblBuild"));
                 }
                 finally { Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam", true).DeleteValue("SteamPath"); }
@@ -145,7 +145,7 @@ namespace SolbeFen.Tests
                 f.Do("UpdateButton");
                 Assert.EndsWith("Update 0.9 downloaded. It goes in when you press PLAY BnB MODDED.\r\n", w.Log);
                 Assert.Equal("0.9 downloaded", f.Label("btnUpdate"));
-                Assert.Equal(w.DllBytes, File.ReadAllBytes(Path.Combine(w.Data, "BBDirtTown", "cache", "0.9_version.dll")));
+                Assert.Equal(w.DllBytes, File.ReadAllBytes(Path.Combine(w.AppData, "cache", "0.9_version.dll")));
                 Assert.Equal(World.Sha(w.Stock), w.PackSha);
                 Make(w, "oldmod");
                 f.Do("Refresh", false);

@@ -145,7 +145,7 @@ namespace SolbeFen.Tests
                 var f = w.Form("--game", w.Game);
                 f.Do("UpdateButton");
                 Assert.Contains("Error: version.dll came down damaged. Try again; if it keeps happening the server copy is broken.", w.Log);
-                Assert.Equal(new[] { "0.9_data.pack.patch" }, Directory.GetFiles(Path.Combine(w.Data, "BBDirtTown", "cache")).Select(Path.GetFileName));
+                Assert.Equal(new[] { "0.9_data.pack.patch" }, Directory.GetFiles(Path.Combine(w.AppData, "cache")).Select(Path.GetFileName));
                 Assert.False(File.Exists(w.Dll));
             }
         }
