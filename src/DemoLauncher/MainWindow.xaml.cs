@@ -95,9 +95,9 @@ namespace SolbeFen
         // Blocks the UI thread until the demo exits, so the wait cursor stays up meanwhile.
         process.WaitForExit();
       }
-      catch
+      catch (Exception ex)
       {
-
+        MessageBox.Show("The demo could not be started: " + ex.Message);
       }
       Mouse.OverrideCursor = Cursors.Arrow;
     }
@@ -166,11 +166,12 @@ namespace SolbeFen
 
     private string GetGraphicsCardName()
     {
-      var collection = new ManagementObjectSearcher("SELECT * FROM Win32_DisplayConfiguration");
+      using var collection = new ManagementObjectSearcher("SELECT * FROM Win32_DisplayConfiguration");
+      using var configurations = collection.Get();
       var result = string.Empty;
       // Keeps the Description of the last display configuration found, or an empty string if there
       // is none.
-      foreach (var prop in collection.Get().Cast<ManagementBaseObject>().SelectMany(managementBaseObject => managementBaseObject.Properties.Cast<PropertyData>().Where(prop => prop.Name == "Description")))
+      foreach (var prop in configurations.Cast<ManagementBaseObject>().SelectMany(managementBaseObject => managementBaseObject.Properties.Cast<PropertyData>().Where(prop => prop.Name == "Description")))
       {
         result = prop.Value.ToString();
       }

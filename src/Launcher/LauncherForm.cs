@@ -696,7 +696,8 @@ class LauncherForm : Form {
             // Windows allows renaming a running exe, but not overwriting it. The renamed .old copy
             // is deleted by the constructor the next time the launcher starts.
             File.Move(me, old);
-            File.Copy(file, me);
+            // A failed copy (a full disk, a locked file) puts the running exe back, so the next start still finds it.
+            try { File.Copy(file, me); } catch { File.Delete(me); File.Move(old, me); throw; }
             Log("launcher updated to " + manifest.LauncherVersion);
             // The new exe starts before this one closes; Close goes through Ui because this runs
             // inside the async Refresh.
@@ -927,6 +928,7 @@ class LauncherForm : Form {
         if (busy || manifest == null) return;
         SetBusy(true);
         string done = null;      // set after the busy state ends, so the new label and status are not overwritten
+        Color doneColor = Green; // Red when done is an error
         try {
             string patch = await Fetch(manifest.Patch, "data.pack.patch");
             string dll = await Fetch(manifest.Dll, "version.dll");
@@ -948,13 +950,13 @@ class LauncherForm : Form {
                 }
             }
         } catch (Exception ex) {
-            Status("Error: " + ex.Message, Red);
+            done = "Error: " + ex.Message; doneColor = Red;
             Log(ex.ToString());
         } finally { SetBusy(false); }
         // The refresh runs after busy is cleared and overwrites the status line, so the download
-        // message is set after it.
+        // message or the error is set after it.
         await Refresh(false);
-        if (done != null) Status(done, Green);
+        if (done != null) Status(done, doneColor);
     }
 
     // ---------------------------------------------------------------- play
@@ -969,6 +971,7 @@ class LauncherForm : Form {
         }
         SetBusy(true);
         bool started = false;
+        string failed = null; Color failedColor = Red;   // shown after the closing refresh, which would overwrite it
         try {
             if (modded) {
                 if (manifest == null) throw new Exception("the update server is not reachable");
@@ -1001,7 +1004,7 @@ class LauncherForm : Form {
             // shows a hint instead of asking again.
             if (doOnStart != null) {
                 // The administrator copy refuses the move too: tell the player what to allow, because asking for administrator permission again would not help.
-                Status("Even as administrator the game folder cannot be written. If Windows Security has Controlled folder access on, allow this launcher there.", Red);
+                failed = "Even as administrator the game folder cannot be written. If Windows Security has Controlled folder access on, allow this launcher there.";
             } else if (MessageBox.Show(this, ex.Message + "\n\nRestart the launcher as administrator to do it?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) {
                 // The new copy gets --do, so it does the switch right away as administrator.
                 try {
@@ -1014,13 +1017,14 @@ class LauncherForm : Form {
                     Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--do " + (modded ? "modded" : "stock") + " --game \"" + gameArg + "\"") { Verb = "runas", UseShellExecute = true });
                     Close();
                     return;
-                } catch { Status("Administrator permission was refused.", Yellow); }
+                } catch { failed = "Administrator permission was refused."; failedColor = Yellow; }
             }
         } catch (Exception ex) {
-            Status("Error: " + ex.Message, Red);
+            failed = "Error: " + ex.Message;
             Log(ex.ToString());
         } finally { SetBusy(false); }
         await Refresh(false);
+        if (failed != null) Status(failed, failedColor);
     }
 
     // The files are swapped while the game is not running. Returns false when the player should start Steam first.

@@ -162,6 +162,10 @@ namespace SolbeFen.Tests
             using (var w = new World())
             {
                 var f = w.Form("--game", w.Game);
+                w.Served.Remove("version.dll");   // a failed download: its error is shown after the refresh, so it stays on the status line
+                f.Do("Play", true, null);
+                Assert.EndsWith(" Error: Response status code does not indicate success: 404 (Not Found).\r\n", w.Log);
+                w.Served["version.dll"] = w.DllBytes;
                 f.Do("Play", true, null);
                 Assert.Equal(World.Sha(w.Modded), w.PackSha);
                 Assert.Equal(w.DllBytes, File.ReadAllBytes(w.Dll));
@@ -224,6 +228,15 @@ namespace SolbeFen.Tests
                 var block = w.Serve("launcher.exe", next);
                 block["version"] = "1.1.0";
                 w.Manifest["launcher"] = block;
+                // a copy that fails (here the disk is full) leaves the running launcher at its path
+                string cached = Path.Combine(w.AppData, "cache", "0.9_launcher.exe"), mine = World.Sha(File.ReadAllBytes(exe));
+                Directory.CreateDirectory(Path.GetDirectoryName(cached));
+                File.WriteAllBytes(cached, next);
+                var bash = "-c \"trap '' XFSZ; ulimit -f 2; exec mono \\\"$@\\\"\" bash \"" + exe + "\" --do stock --game \"" + w.Game + "\"";
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash", bash) { UseShellExecute = false }).WaitForExit(90000);
+                Assert.Equal(mine, World.Sha(File.ReadAllBytes(exe)));
+                Assert.False(File.Exists(exe + ".old"));
+                File.Delete(cached);
                 World.Run(exe, "");
                 Assert.Equal(next, File.ReadAllBytes(exe));
                 Assert.True(File.Exists(exe + ".old"));

@@ -144,7 +144,7 @@ namespace SolbeFen.Tests
                 w.Served["version.dll"] = Encoding.ASCII.GetBytes("MZ BnB mod loader 0.X");
                 var f = w.Form("--game", w.Game);
                 f.Do("UpdateButton");
-                Assert.Contains("Error: version.dll came down damaged. Try again; if it keeps happening the server copy is broken.", w.Log);
+                Assert.EndsWith(" Error: version.dll came down damaged. Try again; if it keeps happening the server copy is broken.\r\n", w.Log);   // after the refresh
                 Assert.Equal(new[] { "0.9_data.pack.patch" }, Directory.GetFiles(Path.Combine(w.AppData, "cache")).Select(Path.GetFileName));
                 Assert.False(File.Exists(w.Dll));
             }
@@ -219,7 +219,7 @@ namespace SolbeFen.Tests
                 Assert.EndsWith("Restart the launcher as administrator to do it?", seen.Single());
                 f.Set("doOnStart", "modded");   // as the restarted launcher
                 f.Do("JoinSelected");
-                Assert.Contains("Even as administrator the game folder cannot be written.", w.Log);
+                Assert.EndsWith(" Even as administrator the game folder cannot be written. If Windows Security has Controlled folder access on, allow this launcher there.\r\n", w.Log);
                 ((System.Windows.Forms.ListView)f.Get("lvServers")).Items[1].Selected = true;
                 f.Do("JoinSelected");
                 Assert.Contains("gone is not answering (offline).", w.Log);
