@@ -78,13 +78,11 @@ namespace SolbeFen
       Mouse.OverrideCursor = Cursors.Wait;
       UnpackResources();
 
-      var exeFile = LauncherConstants.ExeName;
-
       var info = new ProcessStartInfo
       {
         CreateNoWindow = true,
         UseShellExecute = false,
-        FileName = exeFile,
+        FileName = LauncherConstants.ExeName,
         WindowStyle = ProcessWindowStyle.Normal,
         WorkingDirectory = Path.GetDirectoryName(UncompressedFilename),
         Arguments = BuildCommandLine(),
@@ -127,7 +125,7 @@ namespace SolbeFen
 
     private void Hyperlink_OnClick(object sender, RoutedEventArgs e)
     {
-      Process.Start("https://www.facebook.com/ValdeZa");
+      Process.Start(LauncherConstants.WebUrl);
     }
 
     private void UnpackResources()
