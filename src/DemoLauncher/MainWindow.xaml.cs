@@ -143,16 +143,16 @@ namespace SolbeFen
     /// </summary>
     private void RemoveTempDirectory()
     {
-      var lowerNet = Path.GetDirectoryName(UncompressedFilename);
+      var tempDirectory = Path.GetDirectoryName(UncompressedFilename);
       try
       {
-        if (Directory.Exists(lowerNet))
+        if (Directory.Exists(tempDirectory))
         {
-          Directory.Delete(lowerNet);
+          Directory.Delete(tempDirectory);
         }
         else
         {
-          Directory.CreateDirectory(lowerNet ?? string.Empty);
+          Directory.CreateDirectory(tempDirectory ?? string.Empty);
         }
       }
       catch
@@ -164,8 +164,8 @@ namespace SolbeFen
 
     private string GetGraphicsCardName()
     {
-      using var collection = new ManagementObjectSearcher("SELECT * FROM Win32_DisplayConfiguration");
-      using var configurations = collection.Get();
+      using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DisplayConfiguration");
+      using var configurations = searcher.Get();
       var result = string.Empty;
       // Keeps the Description of the last display configuration found, or an empty string if there
       // is none.
