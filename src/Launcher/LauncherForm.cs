@@ -421,7 +421,7 @@ class LauncherForm : Form {
             if (to - from <= 0 && limitTo >= 0) return "TOO-SHORT";
             fs.Seek(from, SeekOrigin.Begin);
             byte[] buf = new byte[1 << 22];
-            long left = to - from, left2 = left, done = 0;
+            long left = to - from, total = left, done = 0;
             while (left > 0) {
                 int n = fs.Read(buf, 0, (int)Math.Min(buf.Length, left));
                 if (n <= 0) return "TOO-SHORT";
@@ -429,7 +429,7 @@ class LauncherForm : Form {
                 left -= n; done += n;
                 // Reports progress against the range length, so partial hashes also fill the bar
                 // from 0.
-                Progress(done, left2);
+                Progress(done, total);
             }
             sha.TransformFinalBlock(buf, 0, 0);
             string res = BitConverter.ToString(sha.Hash).Replace("-", "");
@@ -1246,10 +1246,10 @@ class LauncherForm : Form {
         lvServers.BeginUpdate();
         lvServers.Items.Clear();
         foreach (var s in servers) {
-            string shown = s.Up ? s.Players.ToString() : "";
+            string players = s.Up ? s.Players.ToString() : "";
             string ping = s.Up ? s.Ping + " ms" : "";
             string state = s.Up ? (s.Password ? "locked" : "online") : (s.Error ?? "...");
-            var it = new ListViewItem(new[] { s.Name, s.Shown, shown, ping, state }) { Tag = s };
+            var it = new ListViewItem(new[] { s.Name, s.Shown, players, ping, state }) { Tag = s };
             lvServers.Items.Add(it);
             if (s.Address == keep) it.Selected = true;
         }
