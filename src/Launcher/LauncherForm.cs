@@ -42,7 +42,7 @@ class LauncherForm : Form {
     // The state of data.pack as found on disk.
     //   Missing      -> no data.pack at all
     //   Stock        -> the game's own data.pack
-    //   Modded       -> our data.pack (manifest_ver release)
+    //   Modded       -> our data.pack (the manifest's release)
     //   OtherAddons  -> an older release of our own stock+bbmod patch (a version we have published before)
     //   Damaged      -> something else: an unknown pack or a broken one
     enum PackState { Missing, Stock, Modded, OtherAddons, Damaged, Unknown }
@@ -515,8 +515,8 @@ class LauncherForm : Form {
         try {
             if (fetchManifest) {
                 Status("Checking fenlalin.example for updates...");
-                // The manifest URL is passed along, presumably so relative file URLs inside it can
-                // be resolved against it.
+                // The manifest URL is passed along so that relative file URLs inside it are
+                // resolved against it.
                 try { manifest = Manifest.Parse(await GetText(manifestUrl), new Uri(manifestUrl)); manifestError = null; }
                 catch (Exception ex) { manifestError = ex.Message; Log("manifest: " + ex); }
                 // Self-update is tried only after a fresh, successful fetch. When it returns true
